@@ -31,4 +31,14 @@ public class RuleTests {
   byte[] other = Recording(2); Assert.Equal("Remote name collision", Assert.Throws<IOException>(() => UploadWorker.Publish(remote, new MemoryStream(other), "/r/a.fdsr", other.Length, Hash(other))).Message);
   Memory corrupt = new Memory { Corrupt = true }; Assert.Equal("Remote verification failed", Assert.Throws<IOException>(() => UploadWorker.Publish(corrupt, new MemoryStream(b), "/r/a.fdsr", b.Length, Hash(b))).Message); Assert.False(corrupt.Exists("/r/a.fdsr"));
  }
+ [Fact] public void ProcessFileReceiptsThenDeletes() {
+  string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.fdsr"); byte[] b = Recording(); File.WriteAllBytes(file, b); File.WriteAllText(file + ".upload.ready", ""); Memory remote = new Memory();
+  Assert.True(UploadWorker.ProcessFile(file, "/r/a.fdsr", () => remote)); Assert.Equal(b, remote.Files["/r/a.fdsr"]);
+  Assert.Equal(Hash(b) + " 40\r\n/r/a.fdsr\r\n", File.ReadAllText(file + ".upload.receipt")); Assert.False(File.Exists(file)); Assert.False(File.Exists(file + ".upload.ready"));
+ }
+ [Fact] public void ProcessFileKeepsWhatMustStay() {
+  string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.fdsr"); File.WriteAllBytes(file, Recording()); File.WriteAllText(file + ".upload.ready", ""); File.WriteAllText(file + ".keep", "");
+  Assert.False(UploadWorker.ProcessFile(file, "/r/a.fdsr", () => new Memory())); File.Delete(file + ".keep"); File.WriteAllBytes(file, Recording()[..30]);
+  Assert.Throws<IOException>(() => UploadWorker.ProcessFile(file, "/r/a.fdsr", () => new Memory())); Assert.True(File.Exists(file)); Assert.True(File.Exists(file + ".upload.ready"));
+ }
 }
