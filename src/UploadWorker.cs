@@ -105,7 +105,7 @@ internal class UploadWorker {
      // Thirteen is the length of ".upload.ready". When the parent exits or uploads are not
      // allowed, the rest of this pass is skipped.
      foreach (string readyPath in Directory.GetFiles(queue, "*.fdsr.upload.ready")) { if (parent.HasExited || !CanStart(queue)) break; string file = readyPath.Substring(0, readyPath.Length - 13); string name = Path.GetFileName(file);
-      if (Regex.IsMatch(name, "^[A-Za-z0-9_&.\\-]+\\.fdsr$") && !name.Contains("..")) { try { string local = file; string remotePath = remoteDir.TrimEnd('/') + "/" + name; if (ProcessFile(local, remotePath, () => new Transfer())) Log("Uploaded, verified and removed local recording: " + name); } catch (Exception e) { Log("Upload deferred; local retained: " + name + " (" + e.GetType().Name + ")"); } }
+      if (Regex.IsMatch(name, "^[A-Za-z0-9_&.\\-]+\\.fdsr$") && !name.Contains("..")) { try { string remotePath = remoteDir.TrimEnd('/') + "/" + name; if (ProcessFile(file, remotePath, () => new Transfer())) Log("Uploaded, verified and removed local recording: " + name); } catch (Exception e) { Log("Upload deferred; local retained: " + name + " (" + e.GetType().Name + ")"); } }
      }
      // Sleeps in one-second steps so a parent exit is noticed within about a second.
      if (Number("Enabled", 0, 0, 1) == 0) break; int seconds = Number("RetrySeconds", 60, 10, 3600); for (int i = 0; i < seconds && !parent.HasExited; i++) Thread.Sleep(1000);
